@@ -55,13 +55,14 @@ internal static class Installer {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             bool first;
-            // The mutex name includes the current user's SID, so one wizard may run per user.
+            // The mutex name includes the current user's SID (the user name where the platform has no
+            // SID), so one wizard may run per user.
             // `first` is false when another process already owns it.
-            using (var instance = new Mutex(true, @"Local\Lanravik.Setup." + WindowsIdentity.GetCurrent().User.Value, out first)) {
+            using (var instance = new Mutex(true, @"Local\Lanravik.Setup." + (Path.DirectorySeparatorChar == '\\' ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName), out first)) {
                 if (!first) throw new IOException("已有一个安装向导正在运行，请先完成当前操作。");
                 var plan = new Registration(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    Environment.GetFolderPath(Environment.SpecialFolder.Programs),
+                    Path.DirectorySeparatorChar == '\\' ? Environment.GetFolderPath(Environment.SpecialFolder.Programs) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs"),
                     Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                     Application.ExecutablePath,
                     @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LanravikDesktop",
