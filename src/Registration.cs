@@ -224,8 +224,7 @@ sealed class Registration {
 		// A link that points elsewhere is left alone when not wanted and raises an error when
 		// wanted; a link to the old executable is handed to tx.Save first.
 		if(!wanted && !File.Exists(link)) return;
-		Type type = Type.GetTypeFromProgID("WScript.Shell", true);
-		dynamic shell = Activator.CreateInstance(type);
+		dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
 		try {
 			if(File.Exists(link)) {
 				dynamic item = shell.CreateShortcut(link);
@@ -235,7 +234,7 @@ sealed class Registration {
 						throw new IOException("已有同名快捷方式指向其他程序。请取消勾选相应的快捷方式。\n" + link);
 					}
 				} finally {
-					Marshal.FinalReleaseComObject(item);
+					if(Marshal.IsComObject(item)) Marshal.FinalReleaseComObject(item);
 				}
 				tx.Save(link);
 			}
@@ -251,11 +250,11 @@ sealed class Registration {
 				created.Save();
 				if(!File.Exists(link)) throw new IOException("未能创建快捷方式。\n" + link);
 			} finally {
-				Marshal.FinalReleaseComObject(created);
+				if(Marshal.IsComObject(created)) Marshal.FinalReleaseComObject(created);
 			}
 		} finally {
 			// Each COM object is released in a finally block, including on the early returns.
-			Marshal.FinalReleaseComObject(shell);
+			if(Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
 		}
 	}
 }
