@@ -48,7 +48,7 @@ sealed class Registration {
 			if(string.IsNullOrEmpty(root)) root = DefaultRoot;
 			// With no registry key, only a marker file in the default folder counts as an install;
 			// otherwise Existing stays null and the run is treated as fresh.
-			if(key == null && !File.Exists(Path.Combine(root, ".lanravik-install"))) return;
+			if(key == null && !File.Exists(Path.Combine(root, InstallEngine.Marker))) return;
 			if(!Directory.Exists(root)) return;
 			Existing = root;
 			PreviousVersion = key?.GetValue("DisplayVersion") as string;
