@@ -15,7 +15,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 [assembly: System.Reflection.AssemblyVersion("0.5.0.0")]
 

@@ -6,7 +6,6 @@
  * and then moves files inside Changes.Apply. Changes.Apply moves replaced files to backups and
  * undoes every recorded step in reverse if anything fails.
  */
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -337,7 +336,7 @@ internal static class InstallEngine {
         var lines = File.ReadAllLines(manifest);
         keepFolder = lines.Length != 0 && lines[0] == "Lanravik keep-folder";
         if (lines.Length == 0 || (!keepFolder && lines[0] != "Lanravik")) throw new IOException("无法识别安装记录，已保留原目录。");
-        if (String.IsNullOrEmpty(expectedHash)) {
+        if (string.IsNullOrEmpty(expectedHash)) {
             if (keepFolder || lines.Length != 1 || !File.Exists(Path.Combine(root, "Lanravik.exe")) || !File.Exists(Path.Combine(root, "ui", "index.html")))
                 throw new IOException("无法识别旧版安装目录，已保留其中的文件。");
             return zip.Entries.Where(item => item.Name.Length > 0).Select(item => Relative(item.FullName));
