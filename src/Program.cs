@@ -217,8 +217,7 @@ internal sealed class SetupWizard : Form
         {
             // A non-empty folder not already named Lanravik gets a Lanravik subfolder, so picking
             // a populated D:\Tools yields D:\Tools\Lanravik, while an empty folder is used as is.
-            var entries = Directory.EnumerateFileSystemEntries(selected);
-            if (entries.Any() && !InstallEngine.Same(Path.GetFileName(selected), "Lanravik"))
+            if (Directory.EnumerateFileSystemEntries(selected).Any() && !InstallEngine.Same(Path.GetFileName(selected), "Lanravik"))
                 selected = Path.Combine(selected, "Lanravik");
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
